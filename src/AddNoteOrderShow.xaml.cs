@@ -39,7 +39,7 @@ namespace BRAVOVIO
 
                 // The note is trimmed and URL-encoded so spaces, & and = stay inside note_text.
                 // All values travel in the query string, and the body is empty.
-                var request = (HttpWebRequest)WebRequest.Create("https://orders.example//api/XamarinWebservices/AddNoteToOrder?loginhash=" + mloginHash + "&order_id_for_note=" + _OrderId.ToString() + "&note_text=" + HttpUtility.UrlEncode(NoteText.Text.Trim()) + "&internal_note=" + InternalNote.ToString());
+                var request = (HttpWebRequest)WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/AddNoteToOrder?loginhash=" + mloginHash + "&order_id_for_note=" + _OrderId.ToString() + "&note_text=" + HttpUtility.UrlEncode(NoteText.Text.Trim()) + "&internal_note=" + InternalNote.ToString());
 
                 request.Method = "POST";
                 request.ContentLength = 0;

@@ -41,7 +41,7 @@ namespace BRAVOVIO
                 {
                     // The email travels escaped in the query string, so characters like '+' or '&'
                     // survive.
-                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create("https://photo-service.example//api/XamarinWebservices/ForgotPassword?email=" + Uri.EscapeDataString(fpEmail.Text));
+                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/ForgotPassword?email=" + Uri.EscapeDataString(fpEmail.Text));
                     httpWebRequest.Method = "POST";
                     httpWebRequest.ContentLength = 0;
 

@@ -200,7 +200,7 @@ namespace BRAVOVIO
 
             // The dates are sent as MM/dd/yyyy. With no date range chosen, both dates are the
             // current day set in the constructor.
-            request = WebRequest.Create("https://mobile-api.example//api/XamarinWebservices/GetRegions?loginhash=" + hash + "&client_email=" + app_client_id + "&start=" + App.StartDate.ToString("MM/dd/yyyy") + "&end=" + App.EndDate.ToString("MM/dd/yyyy"));
+            request = WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/GetRegions?loginhash=" + hash + "&client_email=" + app_client_id + "&start=" + App.StartDate.ToString("MM/dd/yyyy") + "&end=" + App.EndDate.ToString("MM/dd/yyyy"));
 
             request.Method = "POST";
             request.ContentLength = 0;
@@ -349,7 +349,7 @@ namespace BRAVOVIO
             var hash = Xamarin.Forms.Application.Current.Properties["hash"].ToString().Replace("\"", "");
             // The search text is escaped because it is user input placed in the query string. A
             // null value is sent as empty.
-            request = WebRequest.Create("https://mobile-api.example//api/XamarinWebservices/RegionSearch?loginhash=" + hash + "&region_name=" + Uri.EscapeDataString(searchBar.Text ?? "") + "&start=" + App.StartDate.ToString("MM/dd/yyyy") + "&end=" + App.EndDate.ToString("MM/dd/yyyy"));
+            request = WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/RegionSearch?loginhash=" + hash + "&region_name=" + Uri.EscapeDataString(searchBar.Text ?? "") + "&start=" + App.StartDate.ToString("MM/dd/yyyy") + "&end=" + App.EndDate.ToString("MM/dd/yyyy"));
 
             request.Method = "POST";
             request.ContentLength = 0;

@@ -132,7 +132,7 @@ namespace BRAVOVIO
                         // stripped before it goes into the query string. Every request in this
                         // page does the same.
                         var hash = Application.Current.Properties["hash"].ToString().Replace("\"", "");
-                        var server_url = $"https://photos.service.example//api/XamarinWebservices/Post?lh={hash}";
+                        var server_url = WebserviceClasses.URL_PREFIX + $"/api/XamarinWebservices/Post?lh={hash}";
 
                         var httpClient = new HttpClient();
                         var httpResponse = await httpClient.PostAsync(server_url, multiPartContent);
@@ -241,7 +241,7 @@ namespace BRAVOVIO
 
 
             var hash = Application.Current.Properties["hash"].ToString().Replace("\"", "");
-            HttpWebRequest getDashboardOrders = (HttpWebRequest)WebRequest.Create("https://photos.service.example//api/XamarinWebservices/GetOrderById?loginhash=" + hash + "&order_id=" + OrderID.ToString());
+            HttpWebRequest getDashboardOrders = (HttpWebRequest)WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/GetOrderById?loginhash=" + hash + "&order_id=" + OrderID.ToString());
 
             getDashboardOrders.Method = "POST";
             getDashboardOrders.ContentLength = 0;
@@ -353,7 +353,7 @@ namespace BRAVOVIO
                             {
                                 // Each photo key is appended to the storage base URL, and each
                                 // value is its creation time.
-                                var bigURL = "https://photos.service.example/boothimagestorage/" + item.Key;
+                                var bigURL = WebserviceClasses.IMAGES_URL_PREFIX + item.Key;
                                 ImageInfo image = new ImageInfo();
                                 image.ImageUrl = bigURL;
                                 image.created_ts = item.Value;
@@ -588,7 +588,7 @@ namespace BRAVOVIO
                 if (sndr.IsChecked == true)
                 {
                     // CHECKING THE LIST ITEM
-                    HttpWebRequest checkchecklistitem = (HttpWebRequest)WebRequest.Create("https://photos.service.example//api/XamarinWebservices/CheckCheckListItem?loginhash=" + hash + "&show_item_id=" + checklist_item_id);
+                    HttpWebRequest checkchecklistitem = (HttpWebRequest)WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/CheckCheckListItem?loginhash=" + hash + "&show_item_id=" + checklist_item_id);
 
                     checkchecklistitem.Method = "POST";
                     checkchecklistitem.ContentLength = 0;
@@ -637,7 +637,7 @@ namespace BRAVOVIO
                 else
                 {
                     // UNCHECKING THE LIST ITEM
-                    HttpWebRequest uncheckchecklistitem = (HttpWebRequest)WebRequest.Create("https://photos.service.example//api/XamarinWebservices/UncheckCheckListItem?loginhash_foruncheck=" + hash + "&checklist_item_id=" + checklist_item_id);
+                    HttpWebRequest uncheckchecklistitem = (HttpWebRequest)WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/UncheckCheckListItem?loginhash_foruncheck=" + hash + "&checklist_item_id=" + checklist_item_id);
 
                     uncheckchecklistitem.Method = "POST";
                     uncheckchecklistitem.ContentLength = 0;

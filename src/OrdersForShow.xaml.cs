@@ -67,7 +67,7 @@ namespace BRAVOVIO
 
             string hash = Application.Current.Properties["hash"].ToString().Replace("\"", "");
             // Dates are sent as MM/dd/yyyy in the query string, for example 03/07/2024.
-            var request = (HttpWebRequest)WebRequest.Create("https://photos.example//api/XamarinWebservices/GetOrdersForShow?loginhash=" + hash + "&show_id=" + _show.ShowId.ToString() + "&customer_email_address2=" + client_id + "&startDateRange=" + App.StartDate.ToString("MM/dd/yyyy") + "&endDateRange=" + App.EndDate.ToString("MM/dd/yyyy"));
+            var request = (HttpWebRequest)WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/GetOrdersForShow?loginhash=" + hash + "&show_id=" + _show.ShowId.ToString() + "&customer_email_address2=" + client_id + "&startDateRange=" + App.StartDate.ToString("MM/dd/yyyy") + "&endDateRange=" + App.EndDate.ToString("MM/dd/yyyy"));
             request.Method = "POST";
             request.ContentLength = 0;
             // The timeout is in milliseconds, so 9000 is nine seconds.

@@ -55,7 +55,7 @@ namespace BRAVOVIO
             // The stored hash may be wrapped in quotes, so they are stripped before the hash goes
             // into the query string.
             string lh = Xamarin.Forms.Application.Current.Properties["hash"].ToString().Replace("\"", "");
-            var request = (HttpWebRequest)WebRequest.Create("https://photos.service.example//api/XamarinWebServices/GetSearchFieldsList?s_loginhash=" + lh);
+            var request = (HttpWebRequest)WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebServices/GetSearchFieldsList?s_loginhash=" + lh);
             request.Method = "GET";
             request.ContentLength = 0;
             // Timeout is in milliseconds, so 9000 gives the request 9 seconds.
@@ -128,7 +128,7 @@ namespace BRAVOVIO
                 }
 
 
-                var request2 = (HttpWebRequest)WebRequest.Create("https://photos.service.example//api/XamarinWebServices/GetOrderFieldsList?s_loginhash2=" + lh);
+                var request2 = (HttpWebRequest)WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebServices/GetOrderFieldsList?s_loginhash2=" + lh);
                 request2.Method = "GET";
                 request2.ContentLength = 0;
                 request2.Timeout = 9000;

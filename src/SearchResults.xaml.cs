@@ -93,7 +93,7 @@ namespace BRAVOVIO
             // string.
             string hash = Application.Current.Properties["hash"].ToString().Replace("\"", "");
 
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://photoapp.example//api/XamarinWebServices/GetSearchResults?search_login_hash=" + hash + "&searchVals=" + SearchVals);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebServices/GetSearchResults?search_login_hash=" + hash + "&searchVals=" + SearchVals);
             request.Method = "POST";
             request.ContentLength = 0;
             // Timeout is in milliseconds: 9000 ms is 9 seconds. A timeout throws, and the outer

@@ -108,7 +108,7 @@ namespace BRAVOVIO
             // into the query string; every other parameter except the search text is sent
             // unencoded.
             string hash = Application.Current.Properties["hash"].ToString().Replace("\"", "");
-            var request = WebRequest.Create("https://orders.photoservice.example//api/XamarinWebservices/GetShowsForRegion?loginhash=" + hash + "&region_id=" + _region.RegionId+"&customer_email_addr=" +email +"&startRange="+App.StartDate.ToString("MM/dd/yyyy")+"&endRange=" +App.EndDate.ToString("MM/dd/yyyy"));
+            var request = WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/GetShowsForRegion?loginhash=" + hash + "&region_id=" + _region.RegionId+"&customer_email_addr=" +email +"&startRange="+App.StartDate.ToString("MM/dd/yyyy")+"&endRange=" +App.EndDate.ToString("MM/dd/yyyy"));
             request.Method = "POST";
             request.ContentLength = 0;
             request.Timeout = 9000;
@@ -211,7 +211,7 @@ namespace BRAVOVIO
             };
             SearchBar bar = (SearchBar)sender;
             string hash = Application.Current.Properties["hash"].ToString().Replace("\"", "");
-            var request = WebRequest.Create("https://orders.photoservice.example//api/XamarinWebservices/SearchShowsForRegion?loginhash=" + hash + "&region_id=" + _region.RegionId + "&show_name=" + WebUtility.UrlEncode(bar.Text));
+            var request = WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/SearchShowsForRegion?loginhash=" + hash + "&region_id=" + _region.RegionId + "&show_name=" + WebUtility.UrlEncode(bar.Text));
             request.Method = "POST";
             request.ContentLength = 0;
             request.Timeout = 9000;

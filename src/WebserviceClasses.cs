@@ -12,8 +12,8 @@ namespace BRAVOVIO
 {
     public class WebserviceClasses
     {
-        public const string URL_PREFIX = "https://photos.example/";
-        public const string IMAGES_URL_PREFIX = "https://photos.example/boothimagestorage/";
+        public static string URL_PREFIX = "https://photos.example/";
+        public static string IMAGES_URL_PREFIX = "https://photos.example/boothimagestorage/";
 
         /// <summary>
         /// Ends the server session for the stored hash. Returns true only when the reply lacks the

@@ -12,3 +12,12 @@ namespace BRAVOVIO.Models
         public MediaFileType Type { get; set; }
     }
 }
+
+namespace BRAVOVIO.Models
+{
+    public enum MediaFileType
+    {
+        Image,
+        Video
+    }
+}
