@@ -359,6 +359,26 @@ namespace BRAVOVIO.Phone
                 case ContentView content:
                     Walk(content.Content, parts);
                     break;
+                case Grid grid:
+                    foreach (IGrouping<int, View> row in grid.Children.GroupBy(Grid.GetRow).OrderBy(r => r.Key))
+                    {
+                        // Views side by side in one row share a line.
+                        List<List<string>> columns = row.OrderBy(Grid.GetColumn).Select(child =>
+                        {
+                            List<string> cellParts = new List<string>();
+                            Walk(child, cellParts);
+                            return cellParts;
+                        }).Where(c => c.Count > 0).ToList();
+                        if (columns.Count > 1)
+                        {
+                            parts.Add(string.Join(" | ", columns.SelectMany(c => c)));
+                        }
+                        else
+                        {
+                            parts.AddRange(columns.SelectMany(c => c));
+                        }
+                    }
+                    break;
                 case Layout<View> layout:
                     foreach (View child in layout.Children)
                     {

@@ -141,7 +141,7 @@ namespace BRAVOVIO.Phone
         public string GetMD5Hash(string input) => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(input)));
         public Color GetNamedColor(string name) => Color.Default;
         public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => new HttpClient().GetStreamAsync(uri, cancellationToken);
-        public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException("The phone stand-in has no isolated storage.");
+        public IIsolatedStorageFile GetUserStoreForApplication() => new AppStorage();
         public void OpenUriAction(Uri uri) => throw new NotSupportedException("The phone stand-in opens no other app.");
         public void QuitApplication() { }
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest(Size.Zero);
@@ -195,6 +195,22 @@ namespace BRAVOVIO.Phone
             _timer?.Dispose();
             _ui.TickerRunning = false;
         }
+    }
+
+    /// <summary>
+    /// The app's own storage, where Xamarin.Forms caches downloaded images: a folder in the app's
+    /// data folder.
+    /// </summary>
+    class AppStorage : IIsolatedStorageFile
+    {
+        static string Full(string path) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRAVOVIO.storage", path);
+
+        public Task CreateDirectoryAsync(string path) => Task.FromResult(Directory.CreateDirectory(Full(path)));
+        public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+        public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+        public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult(new DateTimeOffset(File.GetLastWriteTime(Full(path))));
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => OpenFileAsync(path, mode, access, FileShare.Read);
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) => Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
     }
 
     class SystemResources : ISystemResourcesProvider
