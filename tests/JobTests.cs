@@ -207,9 +207,7 @@ namespace BRAVOVIO.Tests
         {
             using (Session s = new Session(Session.Staff))
             {
-                s.Tap("Las Vegas");
-                s.Tap("Desert Tech Expo");
-                s.Tap("Acme Displays");
+                s.OpenOrder5001();
                 Assert.Contains("Order Detail for LO-5001", s.Screen);
                 Assert.Contains("Number of images: 2", s.Screen);
                 Assert.Contains(s.Service.Url + "boothimagestorage/booth-5001-a.png", s.Screen);
@@ -236,9 +234,7 @@ namespace BRAVOVIO.Tests
         {
             using (Session s = new Session(Session.Staff))
             {
-                s.Tap("Las Vegas");
-                s.Tap("Desert Tech Expo");
-                s.Tap("Acme Displays");
+                s.OpenOrder5001();
                 s.Tap("button: Install");
                 s.Tap("check box [ ] | Lighting tested");
                 Assert.Contains("check box [x] | Lighting tested", s.Screen);
@@ -255,9 +251,7 @@ namespace BRAVOVIO.Tests
         {
             using (Session s = new Session(Session.Staff))
             {
-                s.Tap("Las Vegas");
-                s.Tap("Desert Tech Expo");
-                s.Tap("Acme Displays");
+                s.OpenOrder5001();
                 s.Tap("button: Notes");
                 s.Tap("Add Note");
                 Assert.Contains("Add A Note For LO-5001", s.Screen);
@@ -279,9 +273,7 @@ namespace BRAVOVIO.Tests
         {
             using (Session s = new Session(Session.Staff))
             {
-                s.Tap("Las Vegas");
-                s.Tap("Desert Tech Expo");
-                s.Tap("Acme Displays");
+                s.OpenOrder5001();
                 s.Tap("button: Notes");
                 s.Tap("button: Edit", "Forklift booked for teardown");
                 Assert.Contains("editor: \"Forklift booked for teardown\"", s.Screen);
@@ -306,9 +298,7 @@ namespace BRAVOVIO.Tests
             Environment.SetEnvironmentVariable("BRAVOVIO_PHOTOS", gallery);
             using (Session s = new Session(Session.Staff))
             {
-                s.Tap("Las Vegas");
-                s.Tap("Desert Tech Expo");
-                s.Tap("Acme Displays");
+                s.OpenOrder5001();
                 s.Tap("Select images to upload");
                 Assert.Contains("Number of images: 4", s.Screen);
                 Photo[] uploaded = s.Order(5001).PhotoFiles.Skip(2).ToArray();
@@ -324,9 +314,7 @@ namespace BRAVOVIO.Tests
         {
             using (Session s = new Session(Session.Staff))
             {
-                s.Tap("Las Vegas");
-                s.Tap("Desert Tech Expo");
-                s.Tap("Acme Displays");
+                s.OpenOrder5001();
                 s.Tap("booth-5001-b.png");
                 Assert.Contains("== ViewFulllImage ==", s.Screen);
                 Assert.Contains("image: " + s.Service.Url + "boothimagestorage/booth-5001-b.png", s.Screen);

@@ -77,9 +77,7 @@ namespace BRAVOVIO.Tests
         {
             using (Session s = new Session(Session.Staff))
             {
-                s.Tap("Las Vegas");
-                s.Tap("Desert Tech Expo");
-                s.Tap("Acme Displays");
+                s.OpenOrder5001();
                 s.Tap("button: Install");
                 s.Service.State.Sessions.Clear();
 
@@ -117,9 +115,7 @@ namespace BRAVOVIO.Tests
         {
             using (Session s = new Session(Session.Customer))
             {
-                s.Tap("Las Vegas");
-                s.Tap("Desert Tech Expo");
-                s.Tap("Acme Displays");
+                s.OpenOrder5001();
                 Assert.DoesNotContain("Select images to upload", s.Screen);
                 s.Tap("button: Install");
                 Assert.Contains("check box [x] (read-only) | Carpet laid", s.Screen);

@@ -76,6 +76,16 @@ namespace BRAVOVIO.Tests
             return Tap("button: Login");
         }
 
+        /// <summary>
+        /// Opens order LO-5001: Las Vegas, then Desert Tech Expo, then Acme Displays.
+        /// </summary>
+        public string OpenOrder5001()
+        {
+            Tap("Las Vegas");
+            Tap("Desert Tech Expo");
+            return Tap("Acme Displays");
+        }
+
         public string Tap(string text, string onLine = null) => Phone.Do("tap " + Number(text, onLine));
         public string Type(string text, string value, string below = null) => Phone.Do("type " + Number(text, below: below) + " " + value);
         public string Pick(string text, int index, string below = null) => Phone.Do("pick " + Number(text, below: below) + " " + index);

@@ -424,17 +424,22 @@ namespace BRAVOVIO.Phone
             }
         }
 
+        /// <summary>
+        /// Lets the app finish what it is doing, answering any alert left open, and stops
+        /// listening for its alerts.
+        /// </summary>
         public void Dispose()
         {
             WaitForIdle();
+            while (_ui.Invoke(() => _alerts.Count) > 0)
+            {
+                _ui.Invoke(() => Answer(_alerts[_alerts.Count - 1], null));
+                WaitForIdle();
+            }
             _ui.Invoke(() =>
             {
                 MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
                 MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName);
-                foreach (object alert in _alerts.ToList())
-                {
-                    Answer(alert, null);
-                }
             });
         }
     }
