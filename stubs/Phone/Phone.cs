@@ -2,7 +2,6 @@
 // their life cycle, shows alerts, prints what is on top of the screen as text, and takes the
 // user's typed taps.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
