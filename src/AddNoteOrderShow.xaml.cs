@@ -24,7 +24,7 @@ namespace BRAVOVIO
         {
             if (string.IsNullOrEmpty(NoteText.Text?.Trim()))
             {
-                await DisplayActionSheet("Information Needed", "You must enter text for your note.", "OK");
+                await DisplayAlert("Information Needed", "You must enter text for your note.", "OK");
             }
             else
             {
@@ -45,7 +45,16 @@ namespace BRAVOVIO
                 request.ContentLength = 0;
                 // 9000 ms, or 9 seconds.
                 request.Timeout = 9000;
-                WebResponse response = request.GetResponse();
+                WebResponse response;
+                try
+                {
+                    response = request.GetResponse();
+                }
+                catch (Exception ex)
+                {
+                    await Navigation.PushModalAsync(new WebServiceConnectError());
+                    return;
+                }
                 using (StreamReader sr = new StreamReader(response.GetResponseStream()))
                 {
                      string strResult = sr.ReadToEnd();
@@ -56,7 +65,7 @@ namespace BRAVOVIO
                     {
                         Application.Current.Properties.Remove("hash");
                         Application.Current.SavePropertiesAsync();
-                        await DisplayActionSheet("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
+                        await DisplayAlert("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
                         await Navigation.PushModalAsync(new LoginPage());
                     }
                     else
@@ -65,7 +74,7 @@ namespace BRAVOVIO
                         // text shows the error and keeps the page and the typed note for a retry.
                         if (!(strResult.Contains("success")))
                         {
-                            await DisplayActionSheet("Error Occurred", "An error occurred adding the note to this order.  Please try again and if the issue persist, please contact technical support.", "OK");
+                            await DisplayAlert("Error Occurred", "An error occurred adding the note to this order.  Please try again and if the issue persist, please contact technical support.", "OK");
                         }
                         else
                         {

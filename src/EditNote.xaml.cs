@@ -27,7 +27,7 @@ namespace BRAVOVIO
         {
             if (string.IsNullOrEmpty(NoteText.Text?.Trim()))
             {
-                await DisplayActionSheet("Information Needed", "You must enter text for your note.", "OK");
+                await DisplayAlert("Information Needed", "You must enter text for your note.", "OK");
                 return;
             }
 
@@ -58,12 +58,12 @@ namespace BRAVOVIO
             {
                 Application.Current.Properties.Remove("hash");
                 await Application.Current.SavePropertiesAsync();
-                await DisplayActionSheet("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
+                await DisplayAlert("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
                 await Navigation.PushModalAsync(new LoginPage());
             }
             else if (!strResult.Contains("success"))
             {
-                await DisplayActionSheet("Error Occurred", "An error occurred editing this note.  Please try again and if the issue persist, please contact technical support.", "OK");
+                await DisplayAlert("Error Occurred", "An error occurred editing this note.  Please try again and if the issue persist, please contact technical support.", "OK");
             }
             else
             {

@@ -200,7 +200,7 @@ namespace BRAVOVIO
 
             // The dates are sent as MM/dd/yyyy. With no date range chosen, both dates are the
             // current day set in the constructor.
-            request = WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/GetRegions?loginhash=" + hash + "&client_email=" + app_client_id + "&start=" + App.StartDate.ToString("MM/dd/yyyy") + "&end=" + App.EndDate.ToString("MM/dd/yyyy"));
+            request = WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/GetRegions?loginhash=" + hash + "&client_email=" + Uri.EscapeDataString(app_client_id) + "&start=" + App.StartDate.ToString("MM/dd/yyyy") + "&end=" + App.EndDate.ToString("MM/dd/yyyy"));
 
             request.Method = "POST";
             request.ContentLength = 0;
@@ -230,7 +230,7 @@ namespace BRAVOVIO
                            // and the name-search view.
                            Xamarin.Forms.Application.Current.Properties.Remove("hash");
                            await Xamarin.Forms.Application.Current.SavePropertiesAsync();
-                           await DisplayActionSheet("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
+                           await DisplayAlert("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
                            LoginPage loginPage = new LoginPage();
                            loginPage.ClosedCallbackEvent += (sender, e) =>
                            {
@@ -323,7 +323,7 @@ namespace BRAVOVIO
             }
             else
             {
-                await DisplayActionSheet("Error", "An error occurred logging out.  Please try again.", "OK");
+                await DisplayAlert("Error", "An error occurred logging out.  Please try again.", "OK");
             }
         }
 
@@ -369,7 +369,7 @@ namespace BRAVOVIO
                             Loading.Instance.Hide();
                             Xamarin.Forms.Application.Current.Properties.Remove("hash");
                             await Xamarin.Forms.Application.Current.SavePropertiesAsync();
-                            await DisplayActionSheet("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
+                            await DisplayAlert("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
                             LoginPage loginPage = new LoginPage();
                             loginPage.ClosedCallbackEvent += (senderX, eX) =>
                             {

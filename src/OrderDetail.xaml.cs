@@ -50,6 +50,8 @@ namespace BRAVOVIO
         /// filtered slice of it. A checkbox toggle updates the matching entry here in place.
         /// </summary>
         public List<ChecklistItemForOrderWS> checklistItemsList { get; set; }
+        // Set while a refused toggle is reverted, so that the handler skips the change it makes.
+        bool _reverting;
 
         public OrderDetail(int order_id)
         {
@@ -103,7 +105,7 @@ namespace BRAVOVIO
                     {
                         // All picked images go into one request, so the server receives the whole
                         // batch or none of it.
-                        var multiPartContent = new MultipartFormDataContent();
+                        using var multiPartContent = new MultipartFormDataContent();
                         
 
                         foreach (var item in e)
@@ -134,8 +136,8 @@ namespace BRAVOVIO
                         var hash = Application.Current.Properties["hash"].ToString().Replace("\"", "");
                         var server_url = WebserviceClasses.URL_PREFIX + $"/api/XamarinWebservices/Post?lh={hash}";
 
-                        var httpClient = new HttpClient();
-                        var httpResponse = await httpClient.PostAsync(server_url, multiPartContent);
+                        using var httpClient = new HttpClient();
+                        using var httpResponse = await httpClient.PostAsync(server_url, multiPartContent);
 
                         if (httpResponse.IsSuccessStatusCode)
                         {
@@ -261,7 +263,7 @@ namespace BRAVOVIO
                 {
                     Application.Current.Properties.Remove("hash");
                     await Application.Current.SavePropertiesAsync();
-                    await DisplayActionSheet("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
+                    await DisplayAlert("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
                     await Navigation.PushModalAsync(new LoginPage());
                 }
                 else
@@ -568,6 +570,11 @@ namespace BRAVOVIO
         private void Cb_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
             CheckBox sndr = sender as CheckBox;
+            if (_reverting)
+            {
+                _reverting = false;
+                return;
+            }
             string ID = sndr.ClassId;
             string checklist_item_id = ID.Replace("ID_", "");
             long show_type_id = 0;
@@ -595,35 +602,45 @@ namespace BRAVOVIO
 
                     checkchecklistitem.Timeout = 9000;
  
-                    using (var sr = new StreamReader(checkchecklistitem.GetResponse().GetResponseStream()))
+                    WebResponse checkresponse;
+                    try
+                    {
+                        checkresponse = checkchecklistitem.GetResponse();
+                    }
+                    catch (Exception ex)
+                    {
+                        Navigation.PushModalAsync(new WebServiceConnectError());
+                        return;
+                    }
+                    using (var sr = new StreamReader(checkresponse.GetResponseStream()))
                     {
                         var loginresult = sr.ReadToEnd();
                         if (loginresult.ToLower().Contains("not logged in"))
                         {
                             Application.Current.Properties.Remove("hash");
                             Application.Current.SavePropertiesAsync();
-                            DisplayActionSheet("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
+                            DisplayAlert("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
                             Navigation.PushModalAsync(new LoginPage());
                         }
                         else
                         {
                             // Any reply without "updated" counts as a failure and the box is
-                            // unchecked again. That reversal raises CheckedChanged once more and
-                            // so sends an uncheck request.
+                            // unchecked again. That reversal raises CheckedChanged once more,
+                            // which _reverting skips, so no uncheck request is sent.
                             if (!loginresult.Contains("updated"))
                             {
+                                _reverting = true;
                                 sndr.IsChecked = false;
                             }
 
                             try
                             {
-                                // The cached list is marked completed even when the server
-                                // refused, so it can disagree with the checkbox until the next
-                                // fetch.
+                                // The cached list follows the server's answer, so a refused tick
+                                // stays unticked when the tab is drawn again.
                                 int checklistToUpdateIndex = checklistItemsList.FindIndex(b => b.show_item_id == show_type_id);
                                 if (checklistToUpdateIndex >= 0)
                                 {
-                                    checklistItemsList[checklistToUpdateIndex].completed = true;
+                                    checklistItemsList[checklistToUpdateIndex].completed = loginresult.Contains("updated");
                                     checklistItemsList[checklistToUpdateIndex].completed_ts = DateTime.Now;
                                 }
                             }
@@ -644,22 +661,33 @@ namespace BRAVOVIO
 
                     uncheckchecklistitem.Timeout = 9000;
 
-                    using (var sr = new StreamReader(uncheckchecklistitem.GetResponse().GetResponseStream()))
+                    WebResponse uncheckresponse;
+                    try
+                    {
+                        uncheckresponse = uncheckchecklistitem.GetResponse();
+                    }
+                    catch (Exception ex)
+                    {
+                        Navigation.PushModalAsync(new WebServiceConnectError());
+                        return;
+                    }
+                    using (var sr = new StreamReader(uncheckresponse.GetResponseStream()))
                     {
                         var loginresult = sr.ReadToEnd();
                         if (loginresult.ToLower().Contains("not logged in"))
                         {
                             Application.Current.Properties.Remove("hash");
                             Application.Current.SavePropertiesAsync();
-                            DisplayActionSheet("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
+                            DisplayAlert("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
                             Navigation.PushModalAsync(new LoginPage());
                         }
                         else
                         {
                             // Any reply without "unchecked" counts as a failure and the box is
-                            // re-checked, which fires CheckedChanged and sends a check request.
+                            // re-checked; _reverting keeps that from sending a check request.
                             if (!loginresult.Contains("unchecked"))
                             {
+                                _reverting = true;
                                 sndr.IsChecked = true;
                             }
 
@@ -668,7 +696,7 @@ namespace BRAVOVIO
                                 int checklistToUpdateIndex = checklistItemsList.FindIndex(b => b.show_item_id == show_type_id);
                                 if (checklistToUpdateIndex >= 0)
                                 {
-                                    checklistItemsList[checklistToUpdateIndex].completed = false;
+                                    checklistItemsList[checklistToUpdateIndex].completed = !loginresult.Contains("unchecked");
                                     checklistItemsList[checklistToUpdateIndex].completed_ts = null;
                                 }
                             }
@@ -697,7 +725,7 @@ namespace BRAVOVIO
             }
             else
             {
-                await DisplayActionSheet("Error", "An error occurred logging out.  Please try again.", "OK");
+                await DisplayAlert("Error", "An error occurred logging out.  Please try again.", "OK");
             }
         }
 
@@ -886,7 +914,7 @@ namespace BRAVOVIO
         {
             if (Application.Current.Properties.ContainsKey("client_id") && !string.IsNullOrEmpty(Application.Current.Properties["client_id"].ToString()))
             {
-                await DisplayActionSheet("Permission Denied", "You do not have permission to add a note.", "OK");
+                await DisplayAlert("Permission Denied", "You do not have permission to add a note.", "OK");
             }
             else
             {
@@ -905,7 +933,7 @@ namespace BRAVOVIO
 
             if (Application.Current.Properties.ContainsKey("client_id") && !string.IsNullOrEmpty(Application.Current.Properties["client_id"].ToString()))
             {
-                await DisplayActionSheet("Permission Denied", "You do not have permission to edit a note.", "OK");
+                await DisplayAlert("Permission Denied", "You do not have permission to edit a note.", "OK");
             }
             else
             {

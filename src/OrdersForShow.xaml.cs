@@ -67,7 +67,7 @@ namespace BRAVOVIO
 
             string hash = Application.Current.Properties["hash"].ToString().Replace("\"", "");
             // Dates are sent as MM/dd/yyyy in the query string, for example 03/07/2024.
-            var request = (HttpWebRequest)WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/GetOrdersForShow?loginhash=" + hash + "&show_id=" + _show.ShowId.ToString() + "&customer_email_address2=" + client_id + "&startDateRange=" + App.StartDate.ToString("MM/dd/yyyy") + "&endDateRange=" + App.EndDate.ToString("MM/dd/yyyy"));
+            var request = (HttpWebRequest)WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/GetOrdersForShow?loginhash=" + hash + "&show_id=" + _show.ShowId.ToString() + "&customer_email_address2=" + Uri.EscapeDataString(client_id) + "&startDateRange=" + App.StartDate.ToString("MM/dd/yyyy") + "&endDateRange=" + App.EndDate.ToString("MM/dd/yyyy"));
             request.Method = "POST";
             request.ContentLength = 0;
             // The timeout is in milliseconds, so 9000 is nine seconds.
@@ -91,7 +91,7 @@ namespace BRAVOVIO
                             // login rather than retrying the request with the stale hash.
                             Application.Current.Properties.Remove("hash");
                             await Application.Current.SavePropertiesAsync();
-                            await DisplayActionSheet("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
+                            await DisplayAlert("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
                             await this.Navigation.PushModalAsync(new LoginPage());
                         }
                         else
@@ -132,6 +132,8 @@ namespace BRAVOVIO
                                     }
                                 }
                                 OrdersListView.ItemsSource = new ObservableCollection<OrderForWebservice>(ord);
+                                OrdersListView.IsVisible = true;
+                                NoShows.IsVisible = false;
                                 // Row height follows the isCustomer flag of the first order, taken
                                 // as applying to the whole list: 150 for customers, 130 otherwise.
                                 if (ord[0].isCustomer)
@@ -188,7 +190,7 @@ namespace BRAVOVIO
             }
             else
             {
-                await DisplayActionSheet("Error", "An error occurred logging out.  Please try again.", "OK");
+                await DisplayAlert("Error", "An error occurred logging out.  Please try again.", "OK");
             }
         }
 

@@ -63,7 +63,7 @@ namespace BRAVOVIO
 
 
             // Both requests run inside one overlay. A failure in the first request is caught, so
-            // the second request and the sort-order fill still run.
+            // the second request and the sort-order fill still run; an expired session ends here.
             await Loading.Instance.StartAsync(async progress =>
             {
                 try
@@ -89,7 +89,7 @@ namespace BRAVOVIO
                             // login page.
                             Xamarin.Forms.Application.Current.Properties.Remove("hash");
                             await Xamarin.Forms.Application.Current.SavePropertiesAsync();
-                            await DisplayActionSheet("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
+                            await DisplayAlert("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
                             await Navigation.PushModalAsync(new LoginPage());
                         }
                         else
@@ -127,6 +127,12 @@ namespace BRAVOVIO
                     await Navigation.PushModalAsync(new WebServiceConnectError());
                 }
 
+                // An expired session found by the first request has already opened the login
+                // page, so the second request is not sent with the same hash.
+                if (!Xamarin.Forms.Application.Current.Properties.ContainsKey("hash"))
+                {
+                    return;
+                }
 
                 var request2 = (HttpWebRequest)WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebServices/GetOrderFieldsList?s_loginhash2=" + lh);
                 request2.Method = "GET";
@@ -144,7 +150,7 @@ namespace BRAVOVIO
                         {
                             Xamarin.Forms.Application.Current.Properties.Remove("hash");
                             await Xamarin.Forms.Application.Current.SavePropertiesAsync();
-                            await DisplayActionSheet("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
+                            await DisplayAlert("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
                             await Navigation.PushModalAsync(new LoginPage());
                         }
                         else
@@ -198,7 +204,7 @@ namespace BRAVOVIO
             }
             else
             {
-                await DisplayActionSheet("Error", "An error occurred logging out.  Please try again.", "OK");
+                await DisplayAlert("Error", "An error occurred logging out.  Please try again.", "OK");
             }
         }
 
@@ -213,19 +219,19 @@ namespace BRAVOVIO
             string shp = "";
             if (SearchFieldPicker1.SelectedIndex < 0)
             {
-                await DisplayActionSheet("Alert", "You must select and enter data for the first search field.", "OK");
+                await DisplayAlert("Alert", "You must select and enter data for the first search field.", "OK");
                 return;
             }
             if (String.IsNullOrEmpty(SearchFieldData1.Text))
             {
-                await DisplayActionSheet("Alert", "You must select and enter data for the first search field.", "OK");
+                await DisplayAlert("Alert", "You must select and enter data for the first search field.", "OK");
                 return;
             }
             // Length is counted before trimming, while the text sent is trimmed. For example, " ab
             // " passes the check but is sent as "ab".
             if (!String.IsNullOrEmpty(SearchFieldData1.Text) && SearchFieldData1.Text.Length < 3)
             {
-                await DisplayActionSheet("Alert", "You must enter at least three characters for the first search field.", "OK");
+                await DisplayAlert("Alert", "You must enter at least three characters for the first search field.", "OK");
                 return;
             }
             if (SearchFieldPicker1.SelectedIndex >= 0 && !String.IsNullOrEmpty(SearchFieldData1.Text))
@@ -243,12 +249,12 @@ namespace BRAVOVIO
             {
                 if (String.IsNullOrEmpty(SearchFieldData2.Text))
                 {
-                    await DisplayActionSheet("Alert", "You must enter data for the second search field if you are going to select a field to search by.", "OK");
+                    await DisplayAlert("Alert", "You must enter data for the second search field if you are going to select a field to search by.", "OK");
                     return;
                 }
                 if (!String.IsNullOrEmpty(SearchFieldData2.Text) && SearchFieldData2.Text.Length < 3)
                 {
-                    await DisplayActionSheet("Alert", "You must enter at least three characters for the second search field if you are going to select a field to search by.", "OK");
+                    await DisplayAlert("Alert", "You must enter at least three characters for the second search field if you are going to select a field to search by.", "OK");
                     return;
                 }
                 else
@@ -261,12 +267,12 @@ namespace BRAVOVIO
             {
                 if (SearchFieldPicker2.SelectedIndex <= 0)
                 {
-                    await DisplayActionSheet("Alert", "You must select a field to search by in the second search if you are going to enter data for it.", "OK");
+                    await DisplayAlert("Alert", "You must select a field to search by in the second search if you are going to enter data for it.", "OK");
                     return;
                 }
                 if (SearchFieldData2.Text.Length < 3)
                 {
-                    await DisplayActionSheet("Alert", "You must enter at least three characters for the second search field.", "OK");
+                    await DisplayAlert("Alert", "You must enter at least three characters for the second search field.", "OK");
                     return;
                 }
                 else
@@ -297,12 +303,12 @@ namespace BRAVOVIO
             {
                 if (String.IsNullOrEmpty(SearchFieldData3.Text))
                 {
-                    await DisplayActionSheet("Alert", "You must enter data for the third search field if you are going to select a field to search by.", "OK");
+                    await DisplayAlert("Alert", "You must enter data for the third search field if you are going to select a field to search by.", "OK");
                     return;
                 }
                 else if (!String.IsNullOrEmpty(SearchFieldData3.Text) && SearchFieldData3.Text.Length < 3)
                 {
-                    await DisplayActionSheet("Alert", "You must enter at least three characters for the third search field if you are going to select a field to search by.", "OK");
+                    await DisplayAlert("Alert", "You must enter at least three characters for the third search field if you are going to select a field to search by.", "OK");
                     return;
                 }
                 else
@@ -314,12 +320,12 @@ namespace BRAVOVIO
             {
                 if (SearchFieldPicker3.SelectedIndex <= 0)
                 {
-                    await DisplayActionSheet("Alert", "You must select a field to search by in the third search if you are going to enter data for it.", "OK");
+                    await DisplayAlert("Alert", "You must select a field to search by in the third search if you are going to enter data for it.", "OK");
                     return;
                 }
                 if (SearchFieldData3.Text.Length < 3)
                 {
-                    await DisplayActionSheet("Alert", "You must enter at least three characters for the third search field.", "OK");
+                    await DisplayAlert("Alert", "You must enter at least three characters for the third search field.", "OK");
                     return;
                 }
                 else
@@ -342,7 +348,7 @@ namespace BRAVOVIO
 
             if (SortField1.SelectedIndex < 0)
             {
-                await DisplayActionSheet("Alert", "You must select a field to sort by.", "OK");
+                await DisplayAlert("Alert", "You must select a field to sort by.", "OK");
                 return;
             }
             shp = shp + "&SortOrder1=" + SortField1.SelectedItem.ToString().Trim();
@@ -351,7 +357,7 @@ namespace BRAVOVIO
             App.SearchField1 = SortField1.SelectedIndex;
             if (SortOrder1.SelectedIndex < 0)
             {
-                await DisplayActionSheet("Alert", "You must select a direction to sort in.", "OK");
+                await DisplayAlert("Alert", "You must select a direction to sort in.", "OK");
                 return;
             }
             string dsel = "";

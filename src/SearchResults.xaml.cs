@@ -116,7 +116,7 @@ namespace BRAVOVIO
                         {
                             Application.Current.Properties.Remove("hash");
                             await Application.Current.SavePropertiesAsync();
-                            await DisplayActionSheet("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
+                            await DisplayAlert("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
                             await Navigation.PushModalAsync(new LoginPage());
                             return;
                         }
@@ -175,7 +175,7 @@ namespace BRAVOVIO
             }
             else
             {
-                await DisplayActionSheet("Error", "An error occurred logging out.  Please try again.", "OK");
+                await DisplayAlert("Error", "An error occurred logging out.  Please try again.", "OK");
             }
         }
 

@@ -108,7 +108,7 @@ namespace BRAVOVIO
             // into the query string; every other parameter except the search text is sent
             // unencoded.
             string hash = Application.Current.Properties["hash"].ToString().Replace("\"", "");
-            var request = WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/GetShowsForRegion?loginhash=" + hash + "&region_id=" + _region.RegionId+"&customer_email_addr=" +email +"&startRange="+App.StartDate.ToString("MM/dd/yyyy")+"&endRange=" +App.EndDate.ToString("MM/dd/yyyy"));
+            var request = WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/GetShowsForRegion?loginhash=" + hash + "&region_id=" + _region.RegionId+"&customer_email_addr=" +Uri.EscapeDataString(email) +"&startRange="+App.StartDate.ToString("MM/dd/yyyy")+"&endRange=" +App.EndDate.ToString("MM/dd/yyyy"));
             request.Method = "POST";
             request.ContentLength = 0;
             request.Timeout = 9000;
@@ -127,7 +127,7 @@ namespace BRAVOVIO
                         {
                             Application.Current.Properties.Remove("hash");
                             await Application.Current.SavePropertiesAsync();
-                            await DisplayActionSheet("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
+                            await DisplayAlert("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
                             await Navigation.PushModalAsync(new LoginPage());
                         }
                         else
@@ -197,7 +197,7 @@ namespace BRAVOVIO
             }
             else
             {
-                await DisplayActionSheet("Error", "An error occurred logging out.  Please try again.", "OK");
+                await DisplayAlert("Error", "An error occurred logging out.  Please try again.", "OK");
             }
         }
         private async void doShowSearch(object sender, EventArgs e)
@@ -227,14 +227,21 @@ namespace BRAVOVIO
                         {
                             Application.Current.Properties.Remove("hash");
                             await Application.Current.SavePropertiesAsync();
-                            await DisplayActionSheet("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
+                            await DisplayAlert("Session Timed Out", "Your session has expired and you will need to log in again.", "OK");
                             await Navigation.PushModalAsync(new LoginPage());
                         }
                         else
                         {
-                            // Search results are not sorted or marked with favourites, so stars
-                            // show unset until the list is reloaded through GetList.
+                            // Search results are not sorted, but are marked with favourites as
+                            // in GetList, so a starred show is not saved twice.
                             var shows = JsonConvert.DeserializeObject<List<ShowForWebservice>>(output);
+                            var favs = await (await FavoritesDatabase.Instance).GetItemsAsync();
+                            foreach (ShowForWebservice show in shows)
+                            {
+                                FavoriteItem fav = favs.FirstOrDefault(f => f.Type == "Show" && f.ItemID == show.ShowId);
+                                show.isFavorite = fav != null;
+                                show.FavoriteID = fav?.ID ?? 0;
+                            }
                             ShowsListView.ItemsSource = null;
                             ShowsListView.ItemsSource = shows;
                         }

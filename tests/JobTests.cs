@@ -243,6 +243,24 @@ namespace BRAVOVIO.Tests
                 s.Tap("check box [x] | Lighting tested");
                 Assert.Contains("check box [ ] | Lighting tested", s.Screen);
                 Assert.False(s.Order(5001).checklist.Single(i => i.show_item_id == 900102).completed);
+
+                // A tick the service refuses is taken back once, and stays taken back.
+                s.Order(5001).checklist.RemoveAll(i => i.show_item_id == 900102);
+                s.Tap("check box [ ] | Lighting tested");
+                Assert.Contains("check box [ ] | Lighting tested", s.Screen);
+                s.Tap("button: Details");
+                s.Tap("button: Install");
+                Assert.Contains("check box [ ] | Lighting tested", s.Screen);
+
+                // With the service out of reach a tick shows the connect error, and Reload shows
+                // the order as the service keeps it.
+                WebserviceClasses.URL_PREFIX = Session.FreeUrl();
+                s.Tap("check box [x] | Carpet laid");
+                Assert.Contains("== WebServiceConnectError ==", s.Screen);
+                WebserviceClasses.URL_PREFIX = s.Service.Url;
+                s.Tap("Reload");
+                s.Tap("button: Install");
+                Assert.Contains("check box [x] | Carpet laid", s.Screen);
             }
         }
 
@@ -260,6 +278,11 @@ namespace BRAVOVIO.Tests
                 s.Tap("OK");
 
                 s.Type("Enter Note Here", "Carpet stain & glue by booth 12");
+                WebserviceClasses.URL_PREFIX = Session.FreeUrl();
+                s.Tap("Save Note");
+                Assert.Contains("== WebServiceConnectError ==", s.Screen);
+                WebserviceClasses.URL_PREFIX = s.Service.Url;
+                s.Tap("Reload");
                 s.Tap("Save Note");
                 Assert.Contains("Order Detail for LO-5001", s.Screen);
                 Assert.Contains("Carpet stain & glue by booth 12", s.Screen);
@@ -351,6 +374,15 @@ namespace BRAVOVIO.Tests
 
                 s.Tap("LO-5004");
                 Assert.Contains("Order Detail for LO-5004", s.Screen);
+
+                // An expired session on the search page asks for one login, then fills it again.
+                s.Back();
+                s.Service.State.Sessions.Clear();
+                s.Back();
+                Assert.Contains("== alert: Session Timed Out ==", s.Screen);
+                s.Tap("OK");
+                s.SignIn(Session.Customer);
+                Assert.Contains("picker: ShowStart {0=ShowStart, 1=ShowName, 2=Exhibitor, 3=LaborOrderCode, 4=NumPhotos}", s.Screen);
             }
         }
 
@@ -375,7 +407,7 @@ namespace BRAVOVIO.Tests
             {
                 s.Service.State.Sessions.Clear();
                 s.Refresh("list:");
-                Assert.Contains("== action sheet: Session Timed Out ==", s.Screen);
+                Assert.Contains("== alert: Session Timed Out ==", s.Screen);
                 Assert.False(s.Properties.ContainsKey("hash"));
                 s.Tap("OK");
                 Assert.Contains("== LoginPage ==", s.Screen);

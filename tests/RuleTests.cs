@@ -82,7 +82,7 @@ namespace BRAVOVIO.Tests
                 s.Service.State.Sessions.Clear();
 
                 s.Tap("check box [ ] | Lighting tested");
-                Assert.Contains("== action sheet: Session Timed Out ==", s.Screen);
+                Assert.Contains("== alert: Session Timed Out ==", s.Screen);
                 Assert.False(s.Properties.ContainsKey("hash"));
                 s.Tap("OK");
                 s.SignIn(Session.Staff);
@@ -136,7 +136,7 @@ namespace BRAVOVIO.Tests
                 string hash = s.Properties["hash"];
                 s.Service.State.Sessions.Clear();
                 s.Tap("toolbar: Logout");
-                Assert.Contains("== action sheet: Error ==", s.Screen);
+                Assert.Contains("== alert: Error ==", s.Screen);
                 Assert.Contains("An error occurred logging out.  Please try again.", s.Screen);
                 s.Tap("OK");
                 Assert.Contains("row: Las Vegas (3)", s.Screen);
