@@ -24,7 +24,7 @@ namespace BRAVOVIO.Phone
             .GroupBy(f => (Color)f.GetValue(null))
             .ToDictionary(g => g.Key, g => g.First().Name);
 
-        readonly List<object> _alerts = new List<object>();
+        readonly List<AlertArguments> _alerts = new List<AlertArguments>();
         readonly Dictionary<int, Action<string>> _actions = new Dictionary<int, Action<string>>();
         App _app;
 
@@ -71,7 +71,6 @@ namespace BRAVOVIO.Phone
             navigation.Popped += (sender, e) => Later(e.Page, navigation.CurrentPage);
             navigation.PoppedToRoot += (sender, e) => Later(((PoppedToRootEventArgs)e).PoppedPages.LastOrDefault(), navigation.CurrentPage);
             MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, alert) => _alerts.Add(alert));
-            MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName, (page, sheet) => _alerts.Add(sheet));
             _app.MainPage.SendAppearing();
         }
 
@@ -155,17 +154,10 @@ namespace BRAVOVIO.Phone
             }
         }
 
-        void Answer(object alert, string button)
+        void Answer(AlertArguments alert, string button)
         {
             _alerts.Remove(alert);
-            if (alert is AlertArguments question)
-            {
-                question.SetResult(button != null && button == question.Accept);
-            }
-            else
-            {
-                ((ActionSheetArguments)alert).SetResult(button ?? ((ActionSheetArguments)alert).Cancel);
-            }
+            alert.SetResult(button != null && button == alert.Accept);
         }
 
         /// <summary>
@@ -230,25 +222,11 @@ namespace BRAVOVIO.Phone
             });
         }
 
-        void RenderAlert(StringBuilder screen, object alert)
+        void RenderAlert(StringBuilder screen, AlertArguments alert)
         {
-            List<string> buttons = new List<string>();
-            if (alert is AlertArguments question)
-            {
-                screen.AppendLine("== alert: " + question.Title + " ==");
-                screen.AppendLine(question.Message);
-                buttons.Add(question.Accept);
-                buttons.Add(question.Cancel);
-            }
-            else
-            {
-                ActionSheetArguments sheet = (ActionSheetArguments)alert;
-                screen.AppendLine("== action sheet: " + sheet.Title + " ==");
-                buttons.Add(sheet.Destruction);
-                buttons.AddRange(sheet.Buttons);
-                buttons.Add(sheet.Cancel);
-            }
-            foreach (string button in buttons.Where(b => b != null))
+            screen.AppendLine("== alert: " + alert.Title + " ==");
+            screen.AppendLine(alert.Message);
+            foreach (string button in new[] { alert.Accept, alert.Cancel }.Where(b => b != null))
             {
                 screen.AppendLine(Act(() => Answer(alert, button)) + " " + button);
             }
@@ -438,7 +416,6 @@ namespace BRAVOVIO.Phone
             _ui.Invoke(() =>
             {
                 MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
-                MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName);
             });
         }
     }
