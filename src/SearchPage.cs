@@ -63,7 +63,7 @@ namespace BRAVOVIO
 
 
             // Both requests run inside one overlay. A failure in the first request is caught, so
-            // the second request and the sort-order fill still run; an expired session ends here.
+            // the second request and the sort-order fill still run; an expired session stops after it.
             await Loading.Instance.StartAsync(async progress =>
             {
                 try
