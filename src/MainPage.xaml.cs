@@ -433,8 +433,8 @@ namespace BRAVOVIO
             ItemsForPicker.Add(new DateRangePickerItems("Last 7 Days", "7"));
             // "Last 15 Days" is the default used when neither the picker nor App.Range holds a
             // selection.
-            DateRangePickerItems sixteendays = new DateRangePickerItems("Last 15 Days", "15");
-            ItemsForPicker.Add(sixteendays);
+            DateRangePickerItems fifteendays = new DateRangePickerItems("Last 15 Days", "15");
+            ItemsForPicker.Add(fifteendays);
             ItemsForPicker.Add(new DateRangePickerItems("Last 30 Days", "30"));
             ItemsForPicker.Add(new DateRangePickerItems("Last 60 Days", "60"));
             ItemsForPicker.Add(new DateRangePickerItems("Last 180 Days", "180"));
@@ -448,7 +448,7 @@ namespace BRAVOVIO
             // rebuilds the items each time.
             if (DaysPicker.SelectedItem == null && App.Range == null)
             {
-                DaysPicker.SelectedItem = sixteendays;
+                DaysPicker.SelectedItem = fifteendays;
             }
             else
             {

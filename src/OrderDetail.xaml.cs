@@ -243,16 +243,16 @@ namespace BRAVOVIO
 
 
             var hash = Application.Current.Properties["hash"].ToString().Replace("\"", "");
-            HttpWebRequest getDashboardOrders = (HttpWebRequest)WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/GetOrderById?loginhash=" + hash + "&order_id=" + OrderID.ToString());
+            HttpWebRequest getOrderById = (HttpWebRequest)WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/GetOrderById?loginhash=" + hash + "&order_id=" + OrderID.ToString());
 
-            getDashboardOrders.Method = "POST";
-            getDashboardOrders.ContentLength = 0;
+            getOrderById.Method = "POST";
+            getOrderById.ContentLength = 0;
 
             // The timeout is in milliseconds, so a request is abandoned after 9 seconds and throws
             // to the caller.
-            getDashboardOrders.Timeout = 9000;
+            getOrderById.Timeout = 9000;
 
-            var response = await getDashboardOrders.GetResponseAsync();
+            var response = await getOrderById.GetResponseAsync();
 
             OrderForWebservice order = new OrderForWebservice();
 
@@ -577,16 +577,16 @@ namespace BRAVOVIO
             }
             string ID = sndr.ClassId;
             string checklist_item_id = ID.Replace("ID_", "");
-            long show_type_id = 0;
+            long show_item_id = 0;
             try
             {
-                show_type_id = Convert.ToInt64(checklist_item_id);
+                show_item_id = Convert.ToInt64(checklist_item_id);
             }
             catch
             {
             }
 
-            if (show_type_id > 0)
+            if (show_item_id > 0)
             {
                 var hash = Application.Current.Properties["hash"].ToString().Replace("\"", "");
 
@@ -614,8 +614,8 @@ namespace BRAVOVIO
                     }
                     using (var sr = new StreamReader(checkresponse.GetResponseStream()))
                     {
-                        var loginresult = sr.ReadToEnd();
-                        if (loginresult.ToLower().Contains("not logged in"))
+                        var checkresult = sr.ReadToEnd();
+                        if (checkresult.ToLower().Contains("not logged in"))
                         {
                             Application.Current.Properties.Remove("hash");
                             Application.Current.SavePropertiesAsync();
@@ -627,7 +627,7 @@ namespace BRAVOVIO
                             // Any reply without "updated" counts as a failure and the box is
                             // unchecked again. That reversal raises CheckedChanged once more,
                             // which _reverting skips, so no uncheck request is sent.
-                            if (!loginresult.Contains("updated"))
+                            if (!checkresult.Contains("updated"))
                             {
                                 _reverting = true;
                                 sndr.IsChecked = false;
@@ -637,10 +637,10 @@ namespace BRAVOVIO
                             {
                                 // The cached list follows the server's answer, so a refused tick
                                 // stays unticked when the tab is drawn again.
-                                int checklistToUpdateIndex = checklistItemsList.FindIndex(b => b.show_item_id == show_type_id);
+                                int checklistToUpdateIndex = checklistItemsList.FindIndex(b => b.show_item_id == show_item_id);
                                 if (checklistToUpdateIndex >= 0)
                                 {
-                                    checklistItemsList[checklistToUpdateIndex].completed = loginresult.Contains("updated");
+                                    checklistItemsList[checklistToUpdateIndex].completed = checkresult.Contains("updated");
                                     checklistItemsList[checklistToUpdateIndex].completed_ts = DateTime.Now;
                                 }
                             }
@@ -673,8 +673,8 @@ namespace BRAVOVIO
                     }
                     using (var sr = new StreamReader(uncheckresponse.GetResponseStream()))
                     {
-                        var loginresult = sr.ReadToEnd();
-                        if (loginresult.ToLower().Contains("not logged in"))
+                        var uncheckresult = sr.ReadToEnd();
+                        if (uncheckresult.ToLower().Contains("not logged in"))
                         {
                             Application.Current.Properties.Remove("hash");
                             Application.Current.SavePropertiesAsync();
@@ -685,7 +685,7 @@ namespace BRAVOVIO
                         {
                             // Any reply without "unchecked" counts as a failure and the box is
                             // re-checked; _reverting keeps that from sending a check request.
-                            if (!loginresult.Contains("unchecked"))
+                            if (!uncheckresult.Contains("unchecked"))
                             {
                                 _reverting = true;
                                 sndr.IsChecked = true;
@@ -693,10 +693,10 @@ namespace BRAVOVIO
 
                             try
                             {
-                                int checklistToUpdateIndex = checklistItemsList.FindIndex(b => b.show_item_id == show_type_id);
+                                int checklistToUpdateIndex = checklistItemsList.FindIndex(b => b.show_item_id == show_item_id);
                                 if (checklistToUpdateIndex >= 0)
                                 {
-                                    checklistItemsList[checklistToUpdateIndex].completed = !loginresult.Contains("unchecked");
+                                    checklistItemsList[checklistToUpdateIndex].completed = !uncheckresult.Contains("unchecked");
                                     checklistItemsList[checklistToUpdateIndex].completed_ts = null;
                                 }
                             }

@@ -20,7 +20,7 @@ namespace BRAVOVIO
         {
             _show = show;
             InitializeComponent();
-            NoShows.IsVisible = false;
+            NoOrders.IsVisible = false;
             // The selected order and show ids are reset whenever this page is built.
             App.OrderId = 0;
             App.ShowId = 0;
@@ -133,7 +133,7 @@ namespace BRAVOVIO
                                 }
                                 OrdersListView.ItemsSource = new ObservableCollection<OrderForWebservice>(ord);
                                 OrdersListView.IsVisible = true;
-                                NoShows.IsVisible = false;
+                                NoOrders.IsVisible = false;
                                 // Row height follows the isCustomer flag of the first order, taken
                                 // as applying to the whole list: 150 for customers, 130 otherwise.
                                 if (ord[0].isCustomer)
@@ -148,7 +148,7 @@ namespace BRAVOVIO
                             else
                             {
                                 OrdersListView.IsVisible = false;
-                                NoShows.IsVisible = true;
+                                NoOrders.IsVisible = true;
                             }
                         }
                     }
@@ -167,9 +167,9 @@ namespace BRAVOVIO
         {
             if (e.SelectedItem != null)
             {
-                var show = (OrderForWebservice)e.SelectedItem;
+                var order = (OrderForWebservice)e.SelectedItem;
                 // Selection is cleared after navigating so the same row can be tapped again.
-                await this.Navigation.PushAsync(new OrderDetail(show.LaborOrderId));
+                await this.Navigation.PushAsync(new OrderDetail(order.LaborOrderId));
                 ((ListView)sender).SelectedItem = null;
             }
         }

@@ -55,11 +55,11 @@ namespace BRAVOVIO
                 // customer come from the date-ranged query instead.
                 if (Application.Current.Properties.ContainsKey("client_id") && !string.IsNullOrEmpty(Application.Current.Properties["client_id"].ToString()))
                 {
-                    showSearchBear.IsVisible = false;
+                    showSearchBar.IsVisible = false;
                 }
                 else
                 {
-                    showSearchBear.IsVisible = true;
+                    showSearchBar.IsVisible = true;
                 }
                 await GetList(); 
             }
@@ -77,12 +77,12 @@ namespace BRAVOVIO
         {
             if (Application.Current.Properties.ContainsKey("client_id") && !string.IsNullOrEmpty(Application.Current.Properties["client_id"].ToString()))
             {
-                showSearchBear.IsVisible = false;
+                showSearchBar.IsVisible = false;
                 RegionLabel.Text = "Shows For " + _region.RegionNameWithoutCount + " - " + App.Range.DisplayText;
             }
             else
             {
-                showSearchBear.IsVisible = true;
+                showSearchBar.IsVisible = true;
                 RegionLabel.Text = "Shows For " + _region.RegionNameWithoutCount;
             }
             Configurations.LoadingConfig = new LoadingConfig
@@ -94,7 +94,7 @@ namespace BRAVOVIO
             }; 
             // Resetting the text fires doShowSearchCheck with empty text, which calls GetList
             // again; the list can therefore be requested twice in a row.
-            showSearchBear.Text = "";
+            showSearchBar.Text = "";
             string email = "";
             try
             {
