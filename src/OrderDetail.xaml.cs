@@ -115,15 +115,15 @@ namespace BRAVOVIO
                             // and a GUID without dashes. For order 42, show 7 this gives
                             // "showImage_42_7_03051402...PM_<32 hex>.jpg". The GUID keeps two
                             // files picked in the same second from colliding.
-                            var guidapnded = $"showImage_{App.OrderId.ToString() + "_" + App.ShowId.ToString() + "_" + DateTime.Now.ToString("MMddyyyyhhmmsstt") + "_" + Guid.NewGuid().ToString("N") + ".jpg"}";
+                            var fileName = $"showImage_{App.OrderId.ToString() + "_" + App.ShowId.ToString() + "_" + DateTime.Now.ToString("MMddyyyyhhmmsstt") + "_" + Guid.NewGuid().ToString("N") + ".jpg"}";
                             // This StringContent is built but never added to the multipart body;
                             // only the image parts are sent.
-                            var ticketIdhandler = new StringContent(guidapnded);
+                            var ticketIdhandler = new StringContent(fileName);
                             imagecontent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/jpg");
                             imagecontent.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("attachment")
                             {
                                 Name = $"{App.OrderId.ToString()+"_"+App.ShowId.ToString()+"|"+Guid.NewGuid().ToString()}",
-                                FileName = $"{guidapnded}",
+                                FileName = fileName,
                             };
 
                             multiPartContent.Add(imagecontent); // add image to multiPartContent

@@ -110,8 +110,8 @@ namespace BRAVOVIO
                             }
                             // An empty JSON array gives a count of zero and shows the "no recent
                             // orders" label instead of the list.
-                            List<OrderForWebservice> ord = JsonConvert.DeserializeObject<List<OrderForWebservice>>(rawResponse);
-                            if (ord.Count() > 0)
+                            List<OrderForWebservice> orders = JsonConvert.DeserializeObject<List<OrderForWebservice>>(rawResponse);
+                            if (orders.Count() > 0)
                             {
 
                                 // Favourites are kept in the local database, so the server list is
@@ -119,24 +119,24 @@ namespace BRAVOVIO
                                 // supplies the FavoriteID that unfavouriting later deletes.
                                 List<FavoriteItem> faves = await (await FavoritesDatabase.Instance).GetItemsAsync();
 
-                                foreach(var or in ord)
+                                foreach(var order in orders)
                                 {
                                     foreach (var fav in faves)
                                     {
-                                        if(fav.Type == "Order" && fav.ItemID == or.LaborOrderId)
+                                        if(fav.Type == "Order" && fav.ItemID == order.LaborOrderId)
                                         {
-                                            or.isFavorite = true;
-                                            or.FavoriteID = fav.ID;
+                                            order.isFavorite = true;
+                                            order.FavoriteID = fav.ID;
                                             break;
                                         }
                                     }
                                 }
-                                OrdersListView.ItemsSource = new ObservableCollection<OrderForWebservice>(ord);
+                                OrdersListView.ItemsSource = new ObservableCollection<OrderForWebservice>(orders);
                                 OrdersListView.IsVisible = true;
                                 NoOrders.IsVisible = false;
                                 // Row height follows the isCustomer flag of the first order, taken
                                 // as applying to the whole list: 150 for customers, 130 otherwise.
-                                if (ord[0].isCustomer)
+                                if (orders[0].isCustomer)
                                 {
                                     OrdersListView.RowHeight = 150;
                                 }

@@ -216,7 +216,7 @@ namespace BRAVOVIO
         private async void SearchButtonResults_Clicked(object sender, System.EventArgs e)       //MARK: SearchButtonResults_Clicked
         {
             List<KeyValuePair<string, string>> SearchFields = new List<KeyValuePair<string, string>>();
-            string shp = "";
+            string searchVals = "";
             if (SearchFieldPicker1.SelectedIndex < 0)
             {
                 await DisplayAlert("Alert", "You must select and enter data for the first search field.", "OK");
@@ -238,7 +238,7 @@ namespace BRAVOVIO
             {
                 // Only the search text is URL-encoded. The field name is inserted as the server
                 // sent it.
-                shp = shp + "&SearchField1=" + SearchFieldPicker1.SelectedItem.ToString().Trim() + "&SearchText1=" + System.Web.HttpUtility.UrlEncode(SearchFieldData1.Text.Trim());
+                searchVals = searchVals + "&SearchField1=" + SearchFieldPicker1.SelectedItem.ToString().Trim() + "&SearchText1=" + System.Web.HttpUtility.UrlEncode(SearchFieldData1.Text.Trim());
                 SearchFields.Add(new KeyValuePair<string, string>(SearchFieldPicker1.SelectedItem.ToString().Trim(), SearchFieldData1.Text.Trim()));
                 App.SearchSel1 = SearchFieldPicker1.SelectedIndex;
             }
@@ -282,7 +282,7 @@ namespace BRAVOVIO
             }
             if (SetSearch2)
             {
-                shp = shp + "&SearchField2=" + SearchFieldPicker2.SelectedItem.ToString().Trim() + "&SearchText2=" + System.Web.HttpUtility.UrlEncode(SearchFieldData2.Text.Trim());
+                searchVals = searchVals + "&SearchField2=" + SearchFieldPicker2.SelectedItem.ToString().Trim() + "&SearchText2=" + System.Web.HttpUtility.UrlEncode(SearchFieldData2.Text.Trim());
                 App.SearchSel2 = SearchFieldPicker2.SelectedIndex;
                 SearchFields.Add(new KeyValuePair<string, string>(SearchFieldPicker2.SelectedItem.ToString().Trim(), SearchFieldData2.Text.Trim()));
             }
@@ -290,7 +290,7 @@ namespace BRAVOVIO
             {
                 // Field 2 is always sent. When it is unused, the text is empty and the field name
                 // comes from whatever entry is selected.
-                shp = shp + "&SearchField2=" + SearchFieldPicker2.SelectedItem.ToString().Trim() + "&SearchText2=";
+                searchVals = searchVals + "&SearchField2=" + SearchFieldPicker2.SelectedItem.ToString().Trim() + "&SearchText2=";
                 // Resetting to 0 makes the next visit show picker 2 as unused.
                 App.SearchSel2 = 0;
             }
@@ -335,14 +335,14 @@ namespace BRAVOVIO
             }
             if (SetSearch3)
             {
-                shp = shp + "&SearchField3=" + SearchFieldPicker3.SelectedItem.ToString().Trim() + "&SearchText3=" + System.Web.HttpUtility.UrlEncode(SearchFieldData3.Text.Trim());
+                searchVals = searchVals + "&SearchField3=" + SearchFieldPicker3.SelectedItem.ToString().Trim() + "&SearchText3=" + System.Web.HttpUtility.UrlEncode(SearchFieldData3.Text.Trim());
                 App.SearchSel3 = SearchFieldPicker3.SelectedIndex;
                 SearchFields.Add(new KeyValuePair<string, string>(SearchFieldPicker3.SelectedItem.ToString().Trim(), SearchFieldData3.Text.Trim()));
             }
             else
             {
                 // Field 3 is always sent as well. When it is unused, the text is empty.
-                shp = shp + "&SearchField3=" + SearchFieldPicker3.SelectedItem.ToString().Trim() + "&SearchText3=";
+                searchVals = searchVals + "&SearchField3=" + SearchFieldPicker3.SelectedItem.ToString().Trim() + "&SearchText3=";
                 App.SearchSel3 = 0;
             }
 
@@ -351,7 +351,7 @@ namespace BRAVOVIO
                 await DisplayAlert("Alert", "You must select a field to sort by.", "OK");
                 return;
             }
-            shp = shp + "&SortOrder1=" + SortField1.SelectedItem.ToString().Trim();
+            searchVals = searchVals + "&SortOrder1=" + SortField1.SelectedItem.ToString().Trim();
             // This index is saved before the direction is checked, so it is kept even if the
             // direction alert stops the search.
             App.SearchField1 = SortField1.SelectedIndex;
@@ -360,22 +360,22 @@ namespace BRAVOVIO
                 await DisplayAlert("Alert", "You must select a direction to sort in.", "OK");
                 return;
             }
-            string dsel = "";
+            string sortDirection = "";
             // "[Z-A]" and any other label both become DESC.
             if (SortOrder1.SelectedItem.ToString() == "[A-Z]")
             {
-                dsel = "ASC";
+                sortDirection = "ASC";
             }
             else
             {
-                dsel = "DESC";
+                sortDirection = "DESC";
             }
-            shp = shp + "&SortDirection1=" + dsel;
+            searchVals = searchVals + "&SortDirection1=" + sortDirection;
             App.SearchDir1 = SortOrder1.SelectedIndex;
 
             // The results page gets the query fragment, the active field/text pairs, and the sort
             // labels as shown on screen.
-            await Navigation.PushAsync(new SearchResults(shp, SearchFields, SortField1.SelectedItem.ToString(), SortOrder1.SelectedItem.ToString()));
+            await Navigation.PushAsync(new SearchResults(searchVals, SearchFields, SortField1.SelectedItem.ToString(), SortOrder1.SelectedItem.ToString()));
         }
     }
 }

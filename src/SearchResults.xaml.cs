@@ -25,12 +25,12 @@ namespace BRAVOVIO
 
         public string SortDirection { get; set; }
 
-        public SearchResults(string search_vals, List<KeyValuePair<string, string>> sc, string sort_column, string sort_order)
+        public SearchResults(string search_vals, List<KeyValuePair<string, string>> search_criteria, string sort_column, string sort_order)
         {
             InitializeComponent();
 
             SearchVals = search_vals;
-            searchCriteria = sc;
+            searchCriteria = search_criteria;
             SortColumn = sort_column;
             SortDirection = sort_order;
 
@@ -78,16 +78,16 @@ namespace BRAVOVIO
 
             foreach (KeyValuePair<string, string> kvp in searchCriteria)
             {
-                Label l2 = new Label();
-                l2.Text = "Searching on " + kvp.Key + ": " + kvp.Value;
-                l2.FontSize = 16;
-                SearchCriteriaDisplay.Children.Add(l2);
+                Label criterionLabel = new Label();
+                criterionLabel.Text = "Searching on " + kvp.Key + ": " + kvp.Value;
+                criterionLabel.FontSize = 16;
+                SearchCriteriaDisplay.Children.Add(criterionLabel);
             }
 
-            Label l3 = new Label();
-            l3.Text = "Sorted by: " + SortColumn + " " + SortDirection;
-            l3.FontSize = 16;
-            SearchCriteriaDisplay.Children.Add(l3);
+            Label sortLabel = new Label();
+            sortLabel.Text = "Sorted by: " + SortColumn + " " + SortDirection;
+            sortLabel.FontSize = 16;
+            SearchCriteriaDisplay.Children.Add(sortLabel);
 
             // Any double quotes are stripped from the stored hash before it goes into the query
             // string.
