@@ -72,7 +72,7 @@ namespace BRAVOVIO
                     {
                         // Only a reply containing lowercase "success" counts as saved. Any other
                         // text shows the error and keeps the page and the typed note for a retry.
-                        if (!(strResult.Contains("success")))
+                        if (!strResult.Contains("success"))
                         {
                             await DisplayAlert("Error Occurred", "An error occurred adding the note to this order.  Please try again and if the issue persist, please contact technical support.", "OK");
                         }

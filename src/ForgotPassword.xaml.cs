@@ -5,7 +5,6 @@ using System.Net.Mail;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using System.IO;
-using BRAVOVIO;
 
 namespace BRAVOVIO
 {

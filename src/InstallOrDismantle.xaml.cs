@@ -26,8 +26,6 @@ namespace BRAVOVIO
             // call. Clearing also lets the same row be tapped again.
             if (e.SelectedItem != null)
             {
-                string resp = e.SelectedItem.ToString();
-
                 ((ListView)sender).SelectedItem = null;
             }
         }

@@ -567,12 +567,12 @@ namespace BRAVOVIO
                 // "Order" nor "Show" is just deselected.
                 if (favoriteSelected.Type == "Order")
                 {
-                    await Navigation.PushAsync(new OrderDetail((int)favoriteSelected.ItemID));
+                    await Navigation.PushAsync(new OrderDetail(favoriteSelected.ItemID));
                 }
                 else if (favoriteSelected.Type == "Show")
                 {
                     ShowForWebservice selectedShow = new ShowForWebservice();
-                    selectedShow.ShowId = (int)favoriteSelected.ItemID;
+                    selectedShow.ShowId = favoriteSelected.ItemID;
                     // A show favorite stores its show code in Name, and that is used to build the
                     // show object.
                     selectedShow.ShowCode = favoriteSelected.Name;

@@ -116,9 +116,6 @@ namespace BRAVOVIO
                             // "showImage_42_7_03051402...PM_<32 hex>.jpg". The GUID keeps two
                             // files picked in the same second from colliding.
                             var fileName = $"showImage_{App.OrderId.ToString() + "_" + App.ShowId.ToString() + "_" + DateTime.Now.ToString("MMddyyyyhhmmsstt") + "_" + Guid.NewGuid().ToString("N") + ".jpg"}";
-                            // This StringContent is built but never added to the multipart body;
-                            // only the image parts are sent.
-                            var ticketIdhandler = new StringContent(fileName);
                             imagecontent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/jpg");
                             imagecontent.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("attachment")
                             {
@@ -329,7 +326,6 @@ namespace BRAVOVIO
                         // order.
                         NotesForOrder.ItemsSource = notes.OrderByDescending(x => x.added_ts).ToList();
 
-                        checklistItemsList = new List<ChecklistItemForOrderWS>();
                         checklistItemsList = order.checklist.ToList();
 
                         // When not returning from a note page, all checklist and note sections

@@ -215,7 +215,7 @@ namespace BRAVOVIO
 
                 FavoriteItem favorite = new FavoriteItem
                 {
-                    Name = (order.ExhibitorName) + " at " + (order.ShowName),
+                    Name = order.ExhibitorName + " at " + order.ShowName,
                     ItemID = order.LaborOrderId,
                     Type = "Order"
                 };
