@@ -14,7 +14,7 @@ namespace BRAVOVIO.Tests
     public class JobTests
     {
         [Fact]
-        public void Job01_SignIn_RefusesEmptyFieldsAndWrongPassword_ThenStoresTheSession()
+        public void SignIn_RefusesEmptyFieldsAndWrongPassword_ThenStoresTheSession()
         {
             using (Session s = new Session())
             {
@@ -34,7 +34,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job02_ForgotPassword_TellsMalformedAndUnknownAddresses_AndSendsForAKnownOne()
+        public void ForgotPassword_TellsMalformedAndUnknownAddresses_AndSendsForAKnownOne()
         {
             using (Session s = new Session())
             {
@@ -51,7 +51,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job03_Regions_StaffSeeEveryRegionWithItsShowCount()
+        public void Regions_StaffSeeEveryRegionWithItsShowCount()
         {
             using (Session s = new Session(Session.Staff))
             {
@@ -64,7 +64,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job04_RegionSearch_ShowsMatches_AndClearingReloadsTheWholeList()
+        public void RegionSearch_ShowsMatches_AndClearingReloadsTheWholeList()
         {
             using (Session s = new Session(Session.Staff))
             {
@@ -80,7 +80,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job05_DateRange_EachChoiceReloadsTheCustomersRegions()
+        public void DateRange_EachChoiceReloadsTheCustomersRegions()
         {
             using (Session s = new Session(Session.Customer))
             {
@@ -101,7 +101,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job06_ShowsOfARegion_NewestFirst_FavouritesStarred_AndSearched()
+        public void ShowsOfARegion_NewestFirst_FavouritesStarred_AndSearched()
         {
             using (Session s = new Session(Session.Staff))
             {
@@ -127,7 +127,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job07_StarAndUnstarAShowAndAnOrder_KeptOnTheDevice()
+        public void StarAndUnstarAShowAndAnOrder_KeptOnTheDevice()
         {
             using (Session s = new Session(Session.Staff))
             {
@@ -150,7 +150,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job08_OrdersOfAShow_Listed_AndAnEmptyShowSaysSo()
+        public void OrdersOfAShow_Listed_AndAnEmptyShowSaysSo()
         {
             using (Session s = new Session(Session.Staff))
             {
@@ -168,7 +168,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job09_FavouritesTab_OpensDeletesAndRemovesAll()
+        public void FavouritesTab_OpensDeletesAndRemovesAll()
         {
             using (Session s = new Session(Session.Staff))
             {
@@ -203,7 +203,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job10_OrderDetail_ShowsDetailsPhotosAndEachTab()
+        public void OrderDetail_ShowsDetailsPhotosAndEachTab()
         {
             using (Session s = new Session(Session.Staff))
             {
@@ -230,7 +230,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job11_TickAndUntickAChecklistItem()
+        public void TickAndUntickAChecklistItem()
         {
             using (Session s = new Session(Session.Staff))
             {
@@ -265,7 +265,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job12_AddANote_EmptyTextRefused()
+        public void AddANote_EmptyTextRefused()
         {
             using (Session s = new Session(Session.Staff))
             {
@@ -292,7 +292,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job13_EditANote()
+        public void EditANote()
         {
             using (Session s = new Session(Session.Staff))
             {
@@ -312,7 +312,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job14_UploadPhotos_FromTheGallery()
+        public void UploadPhotos_FromTheGallery()
         {
             string gallery = Path.Combine(Path.GetTempPath(), "bravovio-gallery-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(gallery);
@@ -333,7 +333,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job15_ViewAPhotoFullSize_AndCloseIt()
+        public void ViewAPhotoFullSize_AndCloseIt()
         {
             using (Session s = new Session(Session.Staff))
             {
@@ -349,7 +349,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job16_CustomerSearch_ResultsSortedOpenedAndCriteriaShown()
+        public void CustomerSearch_ResultsSortedOpenedAndCriteriaShown()
         {
             using (Session s = new Session(Session.Customer))
             {
@@ -387,7 +387,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job17_LogOut_EndsTheSessionAndShowsTheLoginPage()
+        public void LogOut_EndsTheSessionAndShowsTheLoginPage()
         {
             using (Session s = new Session(Session.Staff))
             {
@@ -401,7 +401,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job18_ExpiredSession_ClearsTheHashAndAsksForALogin()
+        public void ExpiredSession_ClearsTheHashAndAsksForALogin()
         {
             using (Session s = new Session(Session.Staff))
             {
@@ -418,7 +418,7 @@ namespace BRAVOVIO.Tests
         }
 
         [Fact]
-        public void Job19_ServiceUnreachable_ShowsTheConnectError_AndReloadClosesIt()
+        public void ServiceUnreachable_ShowsTheConnectError_AndReloadClosesIt()
         {
             string url = Session.FreeUrl();
             using (Session s = new Session(serviceUrl: url))
