@@ -252,11 +252,11 @@ namespace BRAVOVIO
                                RegionView rView = new RegionView();
                                rView.RegionId = KVP.Key;
                                rView.RegionNameWithCount = KVP.Value;
-                               String[] spearator = { "(" };
+                               String[] separator = { "(" };
                                // Only the first "(" splits the value, so "North (12)" gives
                                // "North" and any later "(" stays in the count part. A value with
                                // no "(" comes back whole as the name.
-                               var arrString = KVP.Value.Split(spearator, 2, StringSplitOptions.None);
+                               var arrString = KVP.Value.Split(separator, 2, StringSplitOptions.None);
                                rView.RegionNameWithoutCount = arrString[0].Trim();
                                rList.Add(rView);
                            }
@@ -393,8 +393,8 @@ namespace BRAVOVIO
                             // Search results are split on "|", not on the "(" used by the full
                             // list. Only the text before the first "|" becomes the name without
                             // the count.
-                            String[] spearator = { "|" };
-                            var arrString = KVP.Value.Split(spearator, 2, StringSplitOptions.None);
+                            String[] separator = { "|" };
+                            var arrString = KVP.Value.Split(separator, 2, StringSplitOptions.None);
                             rView.RegionNameWithoutCount = arrString[0].Trim();
                             rList.Add(rView);
                         }
