@@ -105,8 +105,8 @@ namespace BRAVOVIO
             }
             catch { }
             // The stored hash may carry surrounding quotes, so they are stripped before it goes
-            // into the query string; every other parameter except the search text is sent
-            // unencoded.
+            // into the query string; the customer's email is escaped and the other parameters
+            // are sent unencoded.
             string hash = Application.Current.Properties["hash"].ToString().Replace("\"", "");
             var request = WebRequest.Create(WebserviceClasses.URL_PREFIX + "/api/XamarinWebservices/GetShowsForRegion?loginhash=" + hash + "&region_id=" + _region.RegionId+"&customer_email_addr=" +Uri.EscapeDataString(email) +"&startRange="+App.StartDate.ToString("MM/dd/yyyy")+"&endRange=" +App.EndDate.ToString("MM/dd/yyyy"));
             request.Method = "POST";
