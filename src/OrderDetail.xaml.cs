@@ -623,7 +623,8 @@ namespace BRAVOVIO
                             // Any reply without "updated" counts as a failure and the box is
                             // unchecked again. That reversal raises CheckedChanged once more,
                             // which _reverting skips, so no uncheck request is sent.
-                            if (!checkresult.Contains("updated"))
+                            bool updated = checkresult.Contains("updated");
+                            if (!updated)
                             {
                                 _reverting = true;
                                 sndr.IsChecked = false;
@@ -636,7 +637,7 @@ namespace BRAVOVIO
                                 int checklistToUpdateIndex = checklistItemsList.FindIndex(b => b.show_item_id == show_item_id);
                                 if (checklistToUpdateIndex >= 0)
                                 {
-                                    checklistItemsList[checklistToUpdateIndex].completed = checkresult.Contains("updated");
+                                    checklistItemsList[checklistToUpdateIndex].completed = updated;
                                     checklistItemsList[checklistToUpdateIndex].completed_ts = DateTime.Now;
                                 }
                             }
@@ -681,7 +682,8 @@ namespace BRAVOVIO
                         {
                             // Any reply without "unchecked" counts as a failure and the box is
                             // re-checked; _reverting keeps that from sending a check request.
-                            if (!uncheckresult.Contains("unchecked"))
+                            bool wasUnchecked = uncheckresult.Contains("unchecked");
+                            if (!wasUnchecked)
                             {
                                 _reverting = true;
                                 sndr.IsChecked = true;
@@ -692,7 +694,7 @@ namespace BRAVOVIO
                                 int checklistToUpdateIndex = checklistItemsList.FindIndex(b => b.show_item_id == show_item_id);
                                 if (checklistToUpdateIndex >= 0)
                                 {
-                                    checklistItemsList[checklistToUpdateIndex].completed = !uncheckresult.Contains("unchecked");
+                                    checklistItemsList[checklistToUpdateIndex].completed = !wasUnchecked;
                                     checklistItemsList[checklistToUpdateIndex].completed_ts = null;
                                 }
                             }
